@@ -1,0 +1,433 @@
+using DeviceNet.Channels.Net;
+using DeviceNet.Devices;
+using GCHawkFirmwareUpgrader.Models;
+using GCHawkFirmwareUpgrader.Properties;
+using Serilog;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace GCHawkFirmwareUpgrader.ViewModels
+{
+    public partial class DeviceViewModel : ViewModelBase
+    {
+        readonly ILogger log;
+        private readonly Devices.IDeviceManagerService devManService;
+
+        public IDevice Device { get; set; }
+        public string TivaVersion { get; }
+        bool _IsDev { set; get; } = false;
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
+        private bool IsDev => _IsDev;
+        /// <summary>
+        /// RefreshDevice runs before log is assigned, so it must not log. It may replace Device and
+        /// connects its TCP channel.
+        /// </summary>
+        internal DeviceViewModel(IDevice device, string tivaVersion, bool isDev, Devices.IDeviceManagerService deviceManService)
+        {
+            devManService = deviceManService;
+            Device = device;
+            TivaVersion = tivaVersion;
+            _IsDev = isDev;
+            RefreshDevice();
+            // Built after RefreshDevice, so the context uses the name of the device actually kept.
+            log = Log.ForContext<DeviceViewModel>().ForContext("Device", FriendlyName);
+        }
+
+        public string FriendlyName { get => Device.FriendlyName; } // UC00
+        public string SerialNumber { get => Device.DeviceInfo.SerialNumber; } // 1234
+        public string ModelNumber { get => Device.DeviceInfo.ModelNumber; } // UC00-AAA
+        /// <summary>
+        /// Device.Tcp must be an ITcpNetworkChannel, or the cast throws InvalidCastException.
+        /// </summary>
+        public string IpAddress { get => ((ITcpNetworkChannel)Device.Tcp).IpAddress.ToString(); }
+
+        const string tivaVersionGetCommand = "R|VERSIONDETAIL|";
+        /// <summary>
+        /// The lazy group captures the text after "Version:" up to the first carriage return.
+        /// </summary>
+        const string tivaVersionGetResponseRegex = @".*? Version:\s*(.*?)\r";
+        const string fwDataSendCommand = "P|FWDATA|";
+        
+        #region TivaControl
+        /**************************************************
+                        TIVA HELPER METHODS
+         *************************************************/
+        internal async static Task<TivaVersion> TcpGetVersion(IDevice device)
+        {
+            string response = await device.Tcp.SendExpectAsync(tivaVersionGetCommand, tivaVersionGetResponseRegex).ConfigureAwait(false);
+            // A failed match gives an empty string, which TivaVersion parses as 0.0.0.0.
+            string tivaVerString = System.Text.RegularExpressions.Regex.Match(response, tivaVersionGetResponseRegex).Groups[1].ToString()?.Trim();
+            return new TivaVersion(tivaVerString);
+        }
+
+        internal static async Task<bool> TcpIsDev(IDevice device)
+        {
+            string response = await device.Tcp.SendExpectAsync("R|UPGRADESTATUS|", @"UPGRADESTATUS\n(.+?)\n").ConfigureAwait(false);
+            string status = System.Text.RegularExpressions.Regex.Match(response, @"UPGRADESTATUS\n(.+?)\n").Groups[1].ToString()?.Trim();
+            // Only an exact "DEV" status counts as a dev build; any other status, or no match,
+            // means production.
+            return status == "DEV";
+        }
+
+        /*******************************************************
+                        TIVA HELPER METHODS END
+         *******************************************************/
+        #endregion TivaControl
+
+        #region CalibrateSelect
+
+        private bool _IsSelected = false;
+        private readonly SemaphoreSlim isSelectedSemaphore = new SemaphoreSlim(1, 1); //SempahoreSlim vs lock: await-friendly sync primitive
+        public bool IsSelected
+        { 
+            get 
+            {
+                // Both accessors use a blocking Wait on a count-1 semaphore, which is not
+                // reentrant. Nothing that reads IsSelected may run while it is held.
+                isSelectedSemaphore.Wait();
+                try
+                {
+                    return _IsSelected;
+                }
+                finally
+                {
+                    isSelectedSemaphore.Release();
+                }
+            }
+            set
+            {
+                isSelectedSemaphore.Wait();
+                try
+                {
+                    _IsSelected = value;
+                }
+                finally
+                {
+                    isSelectedSemaphore.Release();
+                }
+            }
+        }
+
+        #endregion //CalibrateSelect
+
+        /// <summary>
+        /// Keeps the last matching entry as the most recently found and connects it. The service
+        /// may skip the refresh inside its two-second window. No match leaves Device unchanged and
+        /// unconnected.
+        /// </summary>
+        private void RefreshDevice()
+        {
+            devManService.Refresh();
+            //most recently found
+            IDevice device = devManService.Devices.LastOrDefault(p => p.DeviceInfo.Equals(Device.DeviceInfo));
+            if (device == null)
+            { return; }
+            Device = device;
+            device.Tcp.Connect();
+        }
+
+        /// <summary>
+        /// Any other reply number, or a reply that does not parse (left at 0), is treated as
+        /// failure.
+        /// </summary>
+        const uint STATUS_SUCCESS = 1;
+
+        /// <summary>
+        /// Steps run strictly in order, each awaiting its reply: initiate, send the dev image, send
+        /// the main image, write the version, name and size into config, then start. The first
+        /// failing status check returns false.
+        /// </summary>
+        private async Task<bool> TcpInstallFW(FirmwareConfig config, byte[] data, byte[] devData)
+        {
+            bool tivaDev = await TcpIsDev(Device).ConfigureAwait(false);
+            string response = await Device.Tcp.SendExpectAsync($"P|UPGRADE_INITIATE|{(tivaDev ? "DEV" : "PROD")}|", @"UPGRADE_INITIATE\|(\d+)\|").ConfigureAwait(false);
+            string tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"UPGRADE_INITIATE\|(\d+)\|").Groups[1].ToString()?.Trim();
+            uint initStatus = 0;
+            uint.TryParse(tivaStatus, out initStatus);
+            if (initStatus != STATUS_SUCCESS) //success - continue else - fail
+            { log.Warning("Failed to initiate updater on device"); return false; }
+
+            byte[] devFWData = devData;
+            // Frame layout is an ASCII header followed by the raw image. A bool interpolates as
+            // "True" or "False". For example, a 4096-byte image with tivaDev false has the 20-byte
+            // header "P|FWDATA|False|4096|" and a 4116-byte buffer. Character count equals byte
+            // count only because the header is ASCII.
+            string str = $"{fwDataSendCommand}{tivaDev}|{devFWData.Length}|";
+            byte[] cmdData = new byte[str.Length + devFWData.Length];
+            Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(str), 0, cmdData, 0, str.Length);
+            Buffer.BlockCopy(devFWData, 0, cmdData, str.Length, devFWData.Length);
+            response = await Device.Tcp.SendExpectAsync(cmdData, @"FWDATA\|(\d+)\|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"FWDATA\|(\d+)\|").Groups[1].ToString()?.Trim();
+
+            str = $"{fwDataSendCommand}{tivaDev}|{data.Length}|";
+            cmdData = new byte[str.Length + data.Length];
+            Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(str), 0, cmdData, 0, str.Length);
+            Buffer.BlockCopy(data, 0, cmdData, str.Length, data.Length);
+            //You have to Await the async data send to ensure proper sequencing
+            response = await Device.Tcp.SendExpectAsync(cmdData, @"FWDATA\|(\d+)\|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"FWDATA\|(\d+)\|").Groups[1].ToString()?.Trim();
+            uint deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            { log.Warning("Failed to upload FW to device"); return false; }
+
+            uint updaterSize = 0x670; // from StellarisWare -> coreloader -> updater_uc00.c
+            // configAddress = 0x1F0 + 0x670 = 0x860 (2144). The name goes at 2158. The version
+            // goes at 2144 + 14 + (1 + 8) * 2 = 2176. Addresses are sent in decimal.
+            uint configAddress = 0x1F0 + updaterSize;
+            uint fileSize = (uint)data.Length + (uint)devFWData.Length;
+            uint configNameLenChars = 8;
+            uint configNameAddress = configAddress + 14;
+            uint configVerAddress = (uint)(configAddress + 14 + (1 + configNameLenChars) * 2);
+            uint configVer = (uint)config.Version;
+
+            response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configVerAddress}|{configVer}|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"W\|(\d+)\|").Groups[1].ToString()?.Trim();
+            deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            { log.Warning("Failed to write FW version on device"); return false; }
+
+            // The name is padded to 7 characters and sent in quotes; longer names are sent whole.
+            response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configNameAddress}|\"{config.FileName.PadRight((int)configNameLenChars - 1, ' ')}\"|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"W\|(\d+)\|").Groups[1].ToString()?.Trim();
+            deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            { log.Warning("Failed to write FW filename on device"); return false; }
+
+            response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configAddress + (uint)CRC32.SizeOfCRC}|{fileSize}|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"W\|(\d+)\|").Groups[1].ToString()?.Trim();
+            deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            { log.Warning("Failed to write FW filesize on device"); return false; }
+
+            //This should be last, after writing to config in flash
+            response = await Device.Tcp.SendExpectAsync($"M|{(tivaDev ? "1" : "0")}|1|").ConfigureAwait(false);
+            tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"M\|(\d+)\|").Groups[1].ToString()?.Trim();
+            deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            {
+                log.Warning("Failed to run upgrade on device");
+                return false;
+            }
+
+            // Reattaches to the newest matching device entry and reconnects its TCP channel after
+            // the device starts the upgrade.
+            RefreshDevice();
+            return true;
+        }
+
+        //Backsort array (decodes string that is encoded by firmware)
+        void Sort(byte[] Test)
+        {
+            uint i;
+            uint j;
+            uint i32HicharCount;
+
+            i32HicharCount = (uint)Test.Length / 2;
+
+            /* reverse the end */
+            if (i32HicharCount != 0)
+            {
+                for (i = 0; i < i32HicharCount; i++)
+                {
+                    Byte i8Temp;
+
+                    j = (i32HicharCount - 1) - i;
+
+                    i8Temp = Test[j];
+                    Test[j] = Test[(Test.Length) - j - 1];
+                    Test[(Test.Length) - j - 1] = i8Temp;
+                }
+            }
+
+            /* Handle endian inversion */
+            for (i = 0; i < Test.Length / 2; i++)
+            {
+                Byte i8Temp;
+
+                i8Temp = Test[i * 2];
+                Test[i * 2] = Test[i * 2 + 1];
+                Test[i * 2 + 1] = i8Temp;
+            }
+        }
+
+        enum DeviceFWUpdateStatus : uint
+        {
+            DEVICE_FW_UPDATE_STATUS_SUCCESS,
+            DEVICE_FW_UPDATE_STATUS_NEED_VALIDATE,
+            DEVICE_FW_UPDATE_STATUS_FILE_NOT_FOUND,
+            DEVICE_FW_UPDATE_STATUS_INVALID_FILE,
+            DEVICE_FW_UPDATE_STATUS_NO_FILE
+        };
+
+        /// <summary>
+        /// Returns early when the device already runs the target for its build type, or when it is
+        /// not older than MainVersion. Errors set Failure status and are rethrown.
+        /// </summary>
+        public async Task InstallFW(FirmwareConfig config, byte[] data, byte[] devFWData)
+        {
+            try
+            {
+                //don't install if device is in scan list with the same version info - this avoids a TCP disconnect and subsequent reconnect
+                //the TCP reconnect breaks the GUI state for devices in the scan list
+                //also don't install the same version that is already found running on the device
+                bool tcpIsDev = await TcpIsDev(Device).ConfigureAwait(false);
+                TivaVersion tivaVer = await TcpGetVersion(Device).ConfigureAwait(false);
+                // && binds tighter than ||, so this reads (dev and equals DevUpgradeVersion) or
+                // (prod and equals MainVersion). The device side is the normalised "a.b.c.d" text,
+                // so config versions must use all four fields to match.
+                if (tcpIsDev && config.DevUpgradeVersion == tivaVer.ToString() ||
+                    !tcpIsDev && config.MainVersion == tivaVer.ToString())
+                {
+                    log.Information("Skipping same firmware version already on device, version {Version} {Tcp}",
+                        tcpIsDev ? config.DevUpgradeVersion : config.MainVersion, tcpIsDev ? "Dev" : "Prod");
+                    return;
+                }
+
+                //check if firmware is up to date
+                bool res = CompareVersion(TivaVersion, config.MainVersion, out int result);
+                if (!res)
+                { log.Warning("Unable to parse version from device"); return; } //bail instead of installing if version is unknown
+                else
+                {
+                    if (result >= 0)
+                    {
+                        log.Information("Skipping device install, it is already up to date. " + FriendlyName);
+                        return;
+                    }
+                }
+
+                log.Information("Updating FW on device device from " + TivaVersion + " to " + (IsDev ? config.DevUpgradeVersion : config.MainVersion)
+                    + " - " + FriendlyName);
+
+                await TcpInstallFW(config, data, devFWData).ConfigureAwait(false);
+                device_CalibratedEvent(this, null);
+                return;
+            }
+            catch (Exception e)
+            {
+                log.Error("Problem installing FW: " + e.Message);
+                device_FailedEvent(this, null);
+                throw;
+            }
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2201:DoNotRaiseReservedExceptionTypes")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
+        public async Task<bool> ResetState()
+        {
+            try
+            {
+                await TcpGetVersion(Device).ConfigureAwait(false);
+                device_WaitingEvent(this, null);
+                return false;
+            }
+            catch (Exception)
+            {
+                await RefreshDevice(null).ConfigureAwait(false);
+                await TcpGetVersion(Device).ConfigureAwait(false);
+                device_WaitingEvent(this, null);
+                return true;
+            }
+        }
+        public event EventHandler Calibrated;
+        public event EventHandler Waiting;
+        public event EventHandler Failed;
+
+        private bool CompareVersion(string s1, string s2, out int result)
+        {
+            if (s1 == "" || s2 == "")
+            { result = 0; return false; }
+
+            string[] sa1 = s1.Split('.');
+            string[] sa2 = s2.Split('.');
+
+            if(sa1.Length < 4 || sa2.Length < 4) //expect version number in format  ##.##.#.####
+            { result = 0; return false; }
+
+            foreach (var si in Enumerable.Range(0,4))
+            {
+                log.Debug("Comparing element:" + si + ", s1 element:" + sa1[si] + ", s2 element:" + sa2[si]);
+                if (UInt32.TryParse(sa1[si], out uint s1Val) && UInt32.TryParse(sa2[si], out uint s2Val))
+                {
+                    if (s1Val > s2Val)
+                    { result = 1; return true; }
+                    else if (s1Val < s2Val)
+                    { result = -1; return true; }
+                    else
+                    { continue; }
+                }
+                else
+                { result = 0; return false; }
+            }
+
+            result = 0;
+            return true;
+        }
+
+        const int retryCount = 5;
+        const int retryDelay = 1000;//ms
+        /// <summary>
+        /// Does not refresh the service; it only rereads the current list. Up to 5 attempts run
+        /// 1000 ms apart when no connected match exists. Exceptions retry without delay. The
+        /// callback gets 0 to 4, and after the fifth attempt it throws.
+        /// </summary>
+        async Task RefreshDevice(Action<int> progressCallback = null)
+        {
+            for (int i = 0; i < retryCount; i++)
+            {
+                try
+                {
+                    progressCallback?.Invoke(i);
+                    // The query is lazy, so Any and Last each run the filter over the list again.
+                    var devs = devManService.Devices.Where(p => p.DeviceInfo.Equals(Device.DeviceInfo) && p.Tcp.IsConnected);
+                    if (!devs.Any())
+                    {
+                        await Task.Delay(retryDelay).ConfigureAwait(false);
+                        continue;
+                    }
+
+                    IDevice device = devs.Last();
+                    this.Device = device;
+                    return;
+                }
+                catch (Exception e) 
+                {
+                    log.Error($"Failed to refresh device due to {e.Message}");
+                    continue;
+                }
+            }
+            throw new Exception("Failed to refresh device after " + retryCount + " retries");
+        }
+
+        #region event handlers
+
+        void device_CalibratedEvent(object sender, EventArgs e)
+        {
+            // Status is bound, so it is set on the UI thread. The public event is then raised on
+            // the caller's thread.
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Success);
+            Calibrated?.Invoke(this, EventArgs.Empty);
+        }
+
+        void device_WaitingEvent(object sender, EventArgs e)
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Idle);
+            Waiting?.Invoke(this, EventArgs.Empty);
+        }
+
+        void device_FailedEvent(object sender, EventArgs e)
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Failure);
+            Failed?.Invoke(this, EventArgs.Empty);
+        }
+
+        #endregion //event handlers
+    }
+}
