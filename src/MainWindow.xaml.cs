@@ -23,7 +23,7 @@ namespace GCHawkFirmwareUpgrader
             InitializeComponent();
 
             // Hook collection changed events so column widths can be resized when the list changes.
-            devicesListBox.Items.CollectionChanged += MainWindow_CollectionChanged;
+            ((INotifyCollectionChanged)devicesListBox.Items).CollectionChanged += MainWindow_CollectionChanged;
         }
 
         /// <summary>

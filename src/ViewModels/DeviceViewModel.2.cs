@@ -12,29 +12,8 @@ namespace GCHawkFirmwareUpgrader.ViewModels
 {
     public partial class DeviceViewModel : ViewModelBase
     {
-        readonly ILogger log;
-        private readonly Devices.IDeviceManagerService devManService;
-
         public IDevice Device { get; set; }
         public string TivaVersion { get; }
-        bool _IsDev { set; get; } = false;
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
-        private bool IsDev => _IsDev;
-        /// <summary>
-        /// RefreshDevice runs before log is assigned, so it must not log. It may replace Device and
-        /// connects its TCP channel.
-        /// </summary>
-        internal DeviceViewModel(IDevice device, string tivaVersion, bool isDev, Devices.IDeviceManagerService deviceManService)
-        {
-            devManService = deviceManService;
-            Device = device;
-            TivaVersion = tivaVersion;
-            _IsDev = isDev;
-            RefreshDevice();
-            // Built after RefreshDevice, so the context uses the name of the device actually kept.
-            log = Log.ForContext<DeviceViewModel>().ForContext("Device", FriendlyName);
-        }
-
         public string FriendlyName { get => Device.FriendlyName; } // UC00
         public string SerialNumber { get => Device.DeviceInfo.SerialNumber; } // 1234
         public string ModelNumber { get => Device.DeviceInfo.ModelNumber; } // UC00-AAA
@@ -54,61 +33,12 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         /**************************************************
                         TIVA HELPER METHODS
          *************************************************/
-        internal async static Task<TivaVersion> TcpGetVersion(IDevice device)
-        {
-            string response = await device.Tcp.SendExpectAsync(tivaVersionGetCommand, tivaVersionGetResponseRegex).ConfigureAwait(false);
-            // A failed match gives an empty string, which TivaVersion parses as 0.0.0.0.
-            string tivaVerString = System.Text.RegularExpressions.Regex.Match(response, tivaVersionGetResponseRegex).Groups[1].ToString()?.Trim();
-            return new TivaVersion(tivaVerString);
-        }
-
-        internal static async Task<bool> TcpIsDev(IDevice device)
-        {
-            string response = await device.Tcp.SendExpectAsync("R|UPGRADESTATUS|", @"UPGRADESTATUS\n(.+?)\n").ConfigureAwait(false);
-            string status = System.Text.RegularExpressions.Regex.Match(response, @"UPGRADESTATUS\n(.+?)\n").Groups[1].ToString()?.Trim();
-            // Only an exact "DEV" status counts as a dev build; any other status, or no match,
-            // means production.
-            return status == "DEV";
-        }
-
         /*******************************************************
                         TIVA HELPER METHODS END
          *******************************************************/
         #endregion TivaControl
 
         #region CalibrateSelect
-
-        private bool _IsSelected = false;
-        private readonly SemaphoreSlim isSelectedSemaphore = new SemaphoreSlim(1, 1); //SempahoreSlim vs lock: await-friendly sync primitive
-        public bool IsSelected
-        { 
-            get 
-            {
-                // Both accessors use a blocking Wait on a count-1 semaphore, which is not
-                // reentrant. Nothing that reads IsSelected may run while it is held.
-                isSelectedSemaphore.Wait();
-                try
-                {
-                    return _IsSelected;
-                }
-                finally
-                {
-                    isSelectedSemaphore.Release();
-                }
-            }
-            set
-            {
-                isSelectedSemaphore.Wait();
-                try
-                {
-                    _IsSelected = value;
-                }
-                finally
-                {
-                    isSelectedSemaphore.Release();
-                }
-            }
-        }
 
         #endregion //CalibrateSelect
 
@@ -266,76 +196,6 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             DEVICE_FW_UPDATE_STATUS_NO_FILE
         };
 
-        /// <summary>
-        /// Returns early when the device already runs the target for its build type, or when it is
-        /// not older than MainVersion. Errors set Failure status and are rethrown.
-        /// </summary>
-        public async Task InstallFW(FirmwareConfig config, byte[] data, byte[] devFWData)
-        {
-            try
-            {
-                //don't install if device is in scan list with the same version info - this avoids a TCP disconnect and subsequent reconnect
-                //the TCP reconnect breaks the GUI state for devices in the scan list
-                //also don't install the same version that is already found running on the device
-                bool tcpIsDev = await TcpIsDev(Device).ConfigureAwait(false);
-                TivaVersion tivaVer = await TcpGetVersion(Device).ConfigureAwait(false);
-                // && binds tighter than ||, so this reads (dev and equals DevUpgradeVersion) or
-                // (prod and equals MainVersion). The device side is the normalised "a.b.c.d" text,
-                // so config versions must use all four fields to match.
-                if (tcpIsDev && config.DevUpgradeVersion == tivaVer.ToString() ||
-                    !tcpIsDev && config.MainVersion == tivaVer.ToString())
-                {
-                    log.Information("Skipping same firmware version already on device, version {Version} {Tcp}",
-                        tcpIsDev ? config.DevUpgradeVersion : config.MainVersion, tcpIsDev ? "Dev" : "Prod");
-                    return;
-                }
-
-                //check if firmware is up to date
-                bool res = CompareVersion(TivaVersion, config.MainVersion, out int result);
-                if (!res)
-                { log.Warning("Unable to parse version from device"); return; } //bail instead of installing if version is unknown
-                else
-                {
-                    if (result >= 0)
-                    {
-                        log.Information("Skipping device install, it is already up to date. " + FriendlyName);
-                        return;
-                    }
-                }
-
-                log.Information("Updating FW on device device from " + TivaVersion + " to " + (IsDev ? config.DevUpgradeVersion : config.MainVersion)
-                    + " - " + FriendlyName);
-
-                await TcpInstallFW(config, data, devFWData).ConfigureAwait(false);
-                device_CalibratedEvent(this, null);
-                return;
-            }
-            catch (Exception e)
-            {
-                log.Error("Problem installing FW: " + e.Message);
-                device_FailedEvent(this, null);
-                throw;
-            }
-        }
-
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2201:DoNotRaiseReservedExceptionTypes")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        public async Task<bool> ResetState()
-        {
-            try
-            {
-                await TcpGetVersion(Device).ConfigureAwait(false);
-                device_WaitingEvent(this, null);
-                return false;
-            }
-            catch (Exception)
-            {
-                await RefreshDevice(null).ConfigureAwait(false);
-                await TcpGetVersion(Device).ConfigureAwait(false);
-                device_WaitingEvent(this, null);
-                return true;
-            }
-        }
         public event EventHandler Calibrated;
         public event EventHandler Waiting;
         public event EventHandler Failed;
@@ -412,7 +272,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         {
             // Status is bound, so it is set on the UI thread. The public event is then raised on
             // the caller's thread.
-            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Success);
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Succeeded);
             Calibrated?.Invoke(this, EventArgs.Empty);
         }
 
@@ -424,7 +284,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
 
         void device_FailedEvent(object sender, EventArgs e)
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Failure);
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CalibrationStatus = DeviceCalibrationStatus.Failed);
             Failed?.Invoke(this, EventArgs.Empty);
         }
 

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace GCHawkFirmwareUpgrader.ViewModels
 {
-    public class DeviceViewModel : ViewModelBase
+    public partial class DeviceViewModel : ViewModelBase
     {
         /// <summary>
         /// Device.DeviceInfo must be non-null because DisplayName is built from its model and
@@ -317,7 +317,6 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         private int progress;
         private string errors;
 
-        public IDevice Device { get; }
         public override string DisplayName
         {
             get => displayName;

@@ -1,0 +1,10 @@
+namespace GCHawkFirmwareUpgrader.Models
+{
+    public enum DeviceCalibrationStatus
+    {
+        Idle,
+        Calibrating,
+        Succeeded,
+        Failed
+    }
+}
