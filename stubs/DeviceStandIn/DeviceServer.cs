@@ -98,7 +98,6 @@ namespace DeviceStandIn
             try
             {
                 BinaryReader reader = new BinaryReader(client.GetStream());
-                BinaryWriter writer = new BinaryWriter(client.GetStream());
                 while (true)
                 {
                     UInt16 command = reader.ReadUInt16();
@@ -106,10 +105,8 @@ namespace DeviceStandIn
                     byte[] reply = Answer(command, payload);
                     if (reply == null)
                     { continue; }
-                    writer.Write((UInt16)(command | 0x1000));
-                    writer.Write(reply.Length);
-                    writer.Write(reply);
-                    writer.Flush();
+                    byte[] frame = Reply(w => { w.Write((UInt16)(command | 0x1000)); w.Write(reply.Length); w.Write(reply); });
+                    client.GetStream().Write(frame, 0, frame.Length);
                     if (command == 0x214 && reply[0] == 1)
                     { Restart(payload.Skip(1 + payload[0]).ToArray()); }
                 }
