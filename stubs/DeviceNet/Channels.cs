@@ -22,12 +22,12 @@ namespace DeviceNet.Channels.Net
         private readonly object exchangeLock = new object();
         private TcpClient client;
 
-        public TcpNetworkChannel(IPEndPoint endPoint)
+        internal TcpNetworkChannel(IPEndPoint endPoint)
         {
             EndPoint = endPoint;
         }
 
-        public IPEndPoint EndPoint { get; }
+        internal IPEndPoint EndPoint { get; }
         public IPAddress IpAddress => EndPoint.Address;
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace DeviceNet.Devices
 
     public class DeviceInfo
     {
-        public DeviceInfo(string modelNumber, string serialNumber)
+        internal DeviceInfo(string modelNumber, string serialNumber)
         {
             ModelNumber = modelNumber;
             SerialNumber = serialNumber;

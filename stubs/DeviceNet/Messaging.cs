@@ -18,7 +18,7 @@ namespace DeviceNet.Messaging
 
     public class NetworkMessage
     {
-        public NetworkMessage(Message message)
+        internal NetworkMessage(Message message)
         {
             Message = message;
         }
