@@ -120,7 +120,7 @@ namespace DeviceNet.Devices
             foreach (string item in setting.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int colon = item.LastIndexOf(':');
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(item.Substring(0, colon).Trim()), int.Parse(item.Substring(colon + 1)));
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(item.Substring(0, colon)), int.Parse(item.Substring(colon + 1)));
                 if (known.Contains(endPoint))
                 { continue; }
 
