@@ -63,9 +63,9 @@ namespace GCHawkFirmwareUpgrader
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             Log.Fatal(e.Exception, "Unhandled dispatcher exception");
-            // Flushing before the blocking message box means the log is written even if the
-            // process ends while the box is open.
-            Log.CloseAndFlush();
+            // The file sink writes each event as it comes, so the log holds this one even if the
+            // process ends while the box is open, and the logger stays open for the running
+            // application.
             MessageBox.Show(e.Exception.ToString(), "Unhandled exception", MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking it handled keeps the application running after the error is shown.
             e.Handled = true;
@@ -82,7 +82,6 @@ namespace GCHawkFirmwareUpgrader
         private void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
             Log.Error(e.Exception, "Unobserved task exception");
-            Log.CloseAndFlush();
             e.SetObserved();
         }
     }

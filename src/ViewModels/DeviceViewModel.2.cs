@@ -90,6 +90,10 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             Buffer.BlockCopy(devFWData, 0, cmdData, str.Length, devFWData.Length);
             response = await Device.Tcp.SendExpectAsync(cmdData, @"FWDATA\|(\d+)\|").ConfigureAwait(false);
             tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"FWDATA\|(\d+)\|").Groups[1].ToString()?.Trim();
+            uint deviceStatus = 0;
+            uint.TryParse(tivaStatus, out deviceStatus);
+            if (deviceStatus != STATUS_SUCCESS)
+            { log.Warning("Failed to upload dev FW to device"); return false; }
 
             str = $"{fwDataSendCommand}{tivaDev}|{data.Length}|";
             cmdData = new byte[str.Length + data.Length];
@@ -98,7 +102,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             //You have to Await the async data send to ensure proper sequencing
             response = await Device.Tcp.SendExpectAsync(cmdData, @"FWDATA\|(\d+)\|").ConfigureAwait(false);
             tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"FWDATA\|(\d+)\|").Groups[1].ToString()?.Trim();
-            uint deviceStatus = 0;
+            deviceStatus = 0;
             uint.TryParse(tivaStatus, out deviceStatus);
             if (deviceStatus != STATUS_SUCCESS)
             { log.Warning("Failed to upload FW to device"); return false; }

@@ -65,7 +65,10 @@ namespace GCHawkFirmwareUpgrader.ViewModels
                 // own when absent.
                 byte[] fileData = IsDev && devFwData != null ? devFwData : fwData;
                 string fileName = IsDev && fwConfig.DevUpdateFileName != null ? fwConfig.DevUpdateFileName : fwConfig.FileName;
-                await DeviceViewModel.TcpSendFile(Device, fileName, fileData).ConfigureAwait(false);
+                if (!await DeviceViewModel.TcpSendFile(Device, fileName, fileData).ConfigureAwait(false))
+                {
+                    throw new Exception("Device refused the firmware file!");
+                }
                 Progress = 35;
 
                 log.Information("[" + DisplayName + "] Calling InstallFWRestart");

@@ -166,9 +166,9 @@ namespace GCHawkFirmwareUpgrader.ViewModels
                     {
                         try
                         {
-                            // Passes 0 and 1 refresh the list and wait 2 s each. Pass 2 cancels,
-                            // so a scan ends by itself after about 4 s unless Stop Scan ends it
-                            // sooner.
+                            // Passes 0 and 1 refresh the list and wait 2 s each; a pass that
+                            // throws counts without the wait. Pass 2 cancels, so a scan ends by
+                            // itself after about 4 s unless Stop Scan ends it sooner.
                             if (scanCts != null && loops >= 2)
                             { scanCts?.Cancel(); }
                             scanCts.Token.ThrowIfCancellationRequested();
@@ -236,7 +236,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
                         catch (OperationCanceledException)
                         { break; }
                         catch(Exception e)
-                        { log.Debug(e, "Exception in device scan loop"); }
+                        { log.Debug(e, "Exception in device scan loop"); loops++; }
                     }
                 });
             }

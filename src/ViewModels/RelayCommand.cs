@@ -50,12 +50,11 @@ namespace GCHawkFirmwareUpgrader.ViewModels
 
         /// <summary>
         /// Dispatcher.Invoke lets worker threads call this. It blocks until the UI thread has run
-        /// the invalidation and needs Application.Current.
+        /// the handlers and the invalidation and needs Application.Current.
         /// </summary>
         public void RaiseCanExecuteChanged()
         {
-            canExecuteChanged?.Invoke(this, EventArgs.Empty);
-            Application.Current.Dispatcher.Invoke(new Action(() => { CommandManager.InvalidateRequerySuggested(); }));
+            Application.Current.Dispatcher.Invoke(new Action(() => { canExecuteChanged?.Invoke(this, EventArgs.Empty); CommandManager.InvalidateRequerySuggested(); }));
         }
     }
 }
