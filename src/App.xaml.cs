@@ -64,8 +64,7 @@ namespace GCHawkFirmwareUpgrader
         {
             Log.Fatal(e.Exception, "Unhandled dispatcher exception");
             // The file sink writes each event as it comes, so the log holds this one even if the
-            // process ends while the box is open, and the logger stays open for the running
-            // application.
+            // process ends while the box is open.
             MessageBox.Show(e.Exception.ToString(), "Unhandled exception", MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking it handled keeps the application running after the error is shown.
             e.Handled = true;
