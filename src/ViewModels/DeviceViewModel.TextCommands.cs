@@ -69,7 +69,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         /// the main image, write the version, name and size into config, then start. The first
         /// failing status check returns false.
         /// </summary>
-        private async Task<bool> TcpInstallFW(FirmwareConfig config, byte[] data, byte[] devData)
+        private async Task<bool> TcpInstallFW(FirmwareConfig config, byte[] data, byte[] devFWData)
         {
             bool tivaDev = await TcpIsDev(Device).ConfigureAwait(false);
             string response = await Device.Tcp.SendExpectAsync($"P|UPGRADE_INITIATE|{(tivaDev ? "DEV" : "PROD")}|", @"UPGRADE_INITIATE\|(\d+)\|").ConfigureAwait(false);
@@ -79,7 +79,6 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             if (initStatus != STATUS_SUCCESS) //success - continue else - fail
             { log.Warning("Failed to initiate updater on device"); return false; }
 
-            byte[] devFWData = devData;
             // Frame layout is an ASCII header followed by the raw image. A bool interpolates as
             // "True" or "False". For example, a 4096-byte image with tivaDev false has the 20-byte
             // header "P|FWDATA|False|4096|" and a 4116-byte buffer. Character count equals byte
@@ -114,7 +113,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             uint fileSize = (uint)data.Length + (uint)devFWData.Length;
             uint configNameLenChars = 8;
             uint configNameAddress = configAddress + 14;
-            uint configVerAddress = (uint)(configAddress + 14 + (1 + configNameLenChars) * 2);
+            uint configVerAddress = configAddress + 14 + (1 + configNameLenChars) * 2;
             uint configVer = (uint)config.Version;
 
             response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configVerAddress}|{configVer}|").ConfigureAwait(false);
@@ -132,7 +131,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             if (deviceStatus != STATUS_SUCCESS)
             { log.Warning("Failed to write FW filename on device"); return false; }
 
-            response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configAddress + (uint)CRC32.SizeOfCRC}|{fileSize}|").ConfigureAwait(false);
+            response = await Device.Tcp.SendExpectAsync($"W|{tivaDev}|{configAddress + CRC32.SizeOfCRC}|{fileSize}|").ConfigureAwait(false);
             tivaStatus = System.Text.RegularExpressions.Regex.Match(response, @"W\|(\d+)\|").Groups[1].ToString()?.Trim();
             deviceStatus = 0;
             uint.TryParse(tivaStatus, out deviceStatus);

@@ -41,8 +41,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             CalibrationStatus = DeviceCalibrationStatus.Idle;
             Progress = 0;
 
-            string str = await DeviceViewModel.TcpGetErrors(Device).ConfigureAwait(false);
-            Errors = str;
+            Errors = await DeviceViewModel.TcpGetErrors(Device).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -124,7 +123,6 @@ namespace GCHawkFirmwareUpgrader.ViewModels
 
             log.Information("[" + DisplayName + "] Waiting for device to boot up");
             sw.Start();
-            returnValue = null;
             while (sw.ElapsedMilliseconds < 360000)
             {
                 try
@@ -202,7 +200,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
             // short queries.
             NetworkMessage response = await device.Tcp.SendReceiveAsync(new Message(SendFileCmd, payload), SendFileCmdResponse, 120000).ConfigureAwait(false);
             // Returns true only when the first reply byte is 1; an empty reply gives false.
-            return response.Message.Payload.Length >= 1 && response.Message.Payload[0] == 1 ? true : false;
+            return response.Message.Payload.Length >= 1 && response.Message.Payload[0] == 1;
         }
 
         private static async Task<string> TcpGetErrors(IDevice device)
