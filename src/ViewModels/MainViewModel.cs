@@ -142,7 +142,7 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         {
             // Marks that this call took startScanEvent, so only that call clears the scan state
             // and sets the event in finally.
-            bool releaseEvent = false; //SyncEvents -> AutoResetEvent
+            bool releaseEvent = false;
             try
             {
                 // A zero timeout makes a second press during a scan return at once instead of
