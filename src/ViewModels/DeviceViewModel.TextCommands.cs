@@ -156,37 +156,37 @@ namespace GCHawkFirmwareUpgrader.ViewModels
         }
 
         //Backsort array (decodes string that is encoded by firmware)
-        void Sort(byte[] Test)
+        void Sort(byte[] data)
         {
             uint i;
             uint j;
-            uint i32HicharCount;
+            uint i32HalfCount;
 
-            i32HicharCount = (uint)Test.Length / 2;
+            i32HalfCount = (uint)data.Length / 2;
 
             /* reverse the end */
-            if (i32HicharCount != 0)
+            if (i32HalfCount != 0)
             {
-                for (i = 0; i < i32HicharCount; i++)
+                for (i = 0; i < i32HalfCount; i++)
                 {
                     Byte i8Temp;
 
-                    j = (i32HicharCount - 1) - i;
+                    j = (i32HalfCount - 1) - i;
 
-                    i8Temp = Test[j];
-                    Test[j] = Test[(Test.Length) - j - 1];
-                    Test[(Test.Length) - j - 1] = i8Temp;
+                    i8Temp = data[j];
+                    data[j] = data[(data.Length) - j - 1];
+                    data[(data.Length) - j - 1] = i8Temp;
                 }
             }
 
             /* Handle endian inversion */
-            for (i = 0; i < Test.Length / 2; i++)
+            for (i = 0; i < data.Length / 2; i++)
             {
                 Byte i8Temp;
 
-                i8Temp = Test[i * 2];
-                Test[i * 2] = Test[i * 2 + 1];
-                Test[i * 2 + 1] = i8Temp;
+                i8Temp = data[i * 2];
+                data[i * 2] = data[i * 2 + 1];
+                data[i * 2 + 1] = i8Temp;
             }
         }
 
